@@ -381,10 +381,11 @@ namespace HanNuneUninstaller
                 string exeFull = Path.GetFullPath(selfExe);
                 string cmdArgs;
 
-                // StartsWith on full paths decides whether the running exe lives inside the
-                // install folder. A sibling such as C:\HanNuneCalendar2 also matches
-                // C:\HanNuneCalendar.
-                if (deleteUserData && exeFull.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
+                // The running exe lives inside the install folder only when its full path starts
+                // with the folder's path and a separator, so a sibling such as C:\HanNuneCalendar2
+                // does not match C:\HanNuneCalendar.
+                string folderPrefix = baseFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (deleteUserData && exeFull.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     // When the user asked for data removal, rmdir /s removes whatever is left,
                     // including hn_data that DeleteInstalledFiles kept or could not delete. The
@@ -392,7 +393,7 @@ namespace HanNuneUninstaller
                     // its own exe before del runs.
                     cmdArgs = $"/c ping 127.0.0.1 -n 2 > nul & del /f /q \"{exeFull}\" & rmdir /s /q \"{baseFolder}\"";
                 }
-                else if (exeFull.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
+                else if (exeFull.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     // Without /s, rmdir only succeeds if the folder is empty, so a kept hn_data
                     // folder or any file that failed to delete leaves the install folder in place.
