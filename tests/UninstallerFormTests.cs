@@ -94,8 +94,8 @@ namespace HanNuneUninstaller.Tests
         }
 
         // Runs the window as Main does, clicks the uninstall button and then 취소, and answers the
-        // message boxes in turn. Returns the number of boxes answered once the window has closed;
-        // a box beyond the answers, or a window still open after 30 s, closes everything.
+        // message boxes in turn, any box beyond the answers with Cancel. Returns the number of boxes
+        // answered once the window has closed, or -1 when the test closed it after 30 s.
         static int ClickThrough(UninstallerForm form, params DialogResult[] answers)
         {
             int answered = 0;
@@ -105,9 +105,12 @@ namespace HanNuneUninstaller.Tests
             timer.Tick += (s, e) =>
             {
                 Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible);
-                bool late = answered == answers.Length || watch.Elapsed.TotalSeconds > 30;
-                if (box != null) box.DialogResult = late ? DialogResult.Cancel : answers[answered++];
-                if (late && box == null) form.Close();
+                if (box != null) box.DialogResult = answered >= 0 && answered < answers.Length ? answers[answered++] : DialogResult.Cancel;
+                if (watch.Elapsed.TotalSeconds > 30)
+                {
+                    answered = -1;
+                    form.Close();
+                }
             };
             form.Shown += (s, e) =>
             {
