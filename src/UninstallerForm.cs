@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -280,6 +281,8 @@ namespace HanNuneUninstaller
                         isWorking = false;
                         btnUninstall.Enabled = true;
                         btnCancel.Enabled = true;
+                        txtTargetPath.ReadOnly = false;
+                        chkDeleteUserData.Enabled = true;
                         lblStatus.Text = "제거 중 오류 발생: " + ex.Message;
                         MessageBox.Show("제거 중 오류가 발생했습니다:\n" + ex.Message, "오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     });
@@ -345,6 +348,7 @@ namespace HanNuneUninstaller
 
         private void DeleteInstalledFiles(string targetDir, string selfExe, bool deleteUserData)
         {
+            List<string> failed = new List<string>();
             string[] dirs = Directory.GetDirectories(targetDir);
             foreach (string dir in dirs)
             {
@@ -355,9 +359,9 @@ namespace HanNuneUninstaller
                 {
                     continue;
                 }
-                // Each folder is deleted on its own and failures are swallowed, so one locked
-                // folder does not stop the rest.
-                try { Directory.Delete(dir, true); } catch { }
+                // Each folder is deleted on its own and failures are collected, so one locked
+                // folder does not stop the rest; they are reported once all were tried.
+                try { Directory.Delete(dir, true); } catch { failed.Add(name); }
             }
 
             string[] files = Directory.GetFiles(targetDir);
@@ -369,8 +373,9 @@ namespace HanNuneUninstaller
                 {
                     continue;
                 }
-                try { File.Delete(f); } catch { }
+                try { File.Delete(f); } catch { failed.Add(Path.GetFileName(f)); }
             }
+            if (failed.Count > 0) throw new IOException("다음 항목을 삭제하지 못했습니다: " + string.Join(", ", failed));
         }
 
         private void ScheduleSelfDelete(string targetDir, string selfExe, bool deleteUserData)
@@ -387,8 +392,7 @@ namespace HanNuneUninstaller
                 string folderPrefix = baseFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (deleteUserData && exeFull.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    // When the user asked for data removal, rmdir /s removes whatever is left,
-                    // including hn_data that DeleteInstalledFiles kept or could not delete. The
+                    // When the user asked for data removal, rmdir /s removes whatever is left. The
                     // ping with -n 2 waits about one second so this process can exit and release
                     // its own exe before del runs.
                     cmdArgs = $"/c ping 127.0.0.1 -n 2 > nul & del /f /q \"{exeFull}\" & rmdir /s /q \"{baseFolder}\"";
@@ -396,7 +400,7 @@ namespace HanNuneUninstaller
                 else if (exeFull.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     // Without /s, rmdir only succeeds if the folder is empty, so a kept hn_data
-                    // folder or any file that failed to delete leaves the install folder in place.
+                    // folder leaves the install folder in place.
                     cmdArgs = $"/c ping 127.0.0.1 -n 2 > nul & del /f /q \"{exeFull}\" & rmdir \"{baseFolder}\"";
                 }
                 else if (Directory.Exists(baseFolder))
