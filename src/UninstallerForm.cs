@@ -140,7 +140,7 @@ namespace HanNuneUninstaller
         private string DetectInstallDirectory(string initialPath)
         {
             // A path passed on the command line wins, but only if it exists as a folder.
-            if (!string.IsNullOrWhiteSpace(initialPath) && System.IO.Directory.Exists(initialPath))
+            if (!string.IsNullOrWhiteSpace(initialPath) && Directory.Exists(initialPath))
             {
                 return initialPath;
             }
@@ -162,7 +162,7 @@ namespace HanNuneUninstaller
                     if (key != null)
                     {
                         object loc = key.GetValue("InstallLocation");
-                        if (loc != null && System.IO.Directory.Exists(loc.ToString()))
+                        if (loc != null && Directory.Exists(loc.ToString()))
                         {
                             return loc.ToString();
                         }
@@ -174,8 +174,8 @@ namespace HanNuneUninstaller
             // D: is checked before C:. If neither exists, C:\HanNuneCalendar is still returned so
             // the text box is never empty; the click handler skips file deletion when the folder
             // is missing.
-            if (System.IO.Directory.Exists(@"D:\HanNuneCalendar")) return @"D:\HanNuneCalendar";
-            if (System.IO.Directory.Exists(@"C:\HanNuneCalendar")) return @"C:\HanNuneCalendar";
+            if (Directory.Exists(@"D:\HanNuneCalendar")) return @"D:\HanNuneCalendar";
+            if (Directory.Exists(@"C:\HanNuneCalendar")) return @"C:\HanNuneCalendar";
             return @"C:\HanNuneCalendar";
         }
 
