@@ -297,7 +297,7 @@ namespace HanNuneUninstaller
         {
             // Besides the standard Desktop, the OneDrive-redirected Korean desktop folder is
             // tried. Start Menu Programs and Startup are also searched for the same file names.
-            string[] desktopPaths = {
+            string[] shortcutFolders = {
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "OneDrive", "바탕 화면"),
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
@@ -305,16 +305,16 @@ namespace HanNuneUninstaller
             };
             string[] fileNames = { "한눈에 캘린더.lnk", "한눈에 캘린더 제거.lnk", "한눈에캘린더_자동실행.vbs", "HanNuneCalendar.vbs" };
 
-            foreach (string dpath in desktopPaths)
+            foreach (string folder in shortcutFolders)
             {
                 // A special folder may be empty or missing on some systems, so it is skipped
                 // instead of throwing.
-                if (string.IsNullOrEmpty(dpath) || !Directory.Exists(dpath)) continue;
+                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
                 foreach (string fname in fileNames)
                 {
                     try
                     {
-                        string full = Path.Combine(dpath, fname);
+                        string full = Path.Combine(folder, fname);
                         if (File.Exists(full)) File.Delete(full);
                     }
                     catch { }
